@@ -84,7 +84,7 @@ namespace CommunicateTool
 
         protected override DateTime GetSendTimeout()
         {
-            return DateTime.UtcNow.AddTicks(heartbeat_interval);
+            return heartbeat_interval == 0 ? DateTime.MaxValue : DateTime.UtcNow.AddTicks(heartbeat_interval);
         }
 
         protected override DateTime GetRecvTimeout()

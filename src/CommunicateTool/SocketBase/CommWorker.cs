@@ -220,6 +220,11 @@ namespace CommunicateTool
                 recv_args.SetBuffer(send_buffer, 0, send_buffer.Length);
                 if (!socket.ReceiveAsync(recv_args))
                     SocketCompleted(socket, recv_args);
+                lock (send_list)
+                {
+                    if (send_list.Count > 0)
+                        send_event.Set();
+                }
                 while (is_run)
                 {
                     long time_out = Math.Min(send_timeout.Ticks, recv_timeout.Ticks) - DateTime.UtcNow.Ticks;
@@ -281,6 +286,14 @@ namespace CommunicateTool
         {
             if (e.SocketError == SocketError.Success && e.BytesTransferred > 0)
             {
+                if (e.Offset + e.BytesTransferred < e.Buffer.Length) // 缓冲区未收满，继续接收剩余数据
+                {
+                    e.SetBuffer(e.Offset + e.BytesTransferred, e.Buffer.Length - e.Offset - e.BytesTransferred);
+                    if (!socket.ReceiveAsync(e))
+                        SocketCompleted(socket, e);
+                    return 0;
+                }
+                e.SetBuffer(0, e.Buffer.Length);
                 if (e.Buffer == head_buffer)
                 {
                     recv_packet = new CommPacket();
@@ -308,8 +321,8 @@ namespace CommunicateTool
                     recv_packet = null;
                     return 1;
                 }
-                recv_timeout = GetRecvTimeout();
                 int ret = OnCommPacket(recv_packet);
+                recv_timeout = GetRecvTimeout();
                 if (ret == 0)
                 {
                     recv_packet = null;

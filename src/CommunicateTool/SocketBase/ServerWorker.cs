@@ -61,7 +61,7 @@ namespace CommunicateTool
 
         protected override DateTime GetSendTimeout()
         {
-            return login_timeout.HasValue ? DateTime.MaxValue : DateTime.UtcNow.AddTicks(heartbeat_interval);
+            return login_timeout.HasValue || heartbeat_interval == 0 ? DateTime.MaxValue : DateTime.UtcNow.AddTicks(heartbeat_interval);
         }
 
         protected override DateTime GetRecvTimeout()
