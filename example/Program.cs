@@ -41,6 +41,9 @@ namespace CommunicateTool.Example
         }
     }
 
+    /// <summary>
+    /// 示例程序：启动服务器和客户端，发送参数中的文本并打印发回的文本
+    /// </summary>
     public static class Program
     {
         /// <summary>

@@ -5,8 +5,10 @@ using Xunit;
 
 namespace CommunicateTool.Tests
 {
+    /// <summary>数据包字段和线上格式的测试</summary>
     public class CommPacketTests
     {
+        /// <summary>Set…写入的数字和字符串由Get…读回，自动字符串使用1、2、5字节长度描述符</summary>
         [Fact]
         public void FieldsReadBackWhatWasSet()
         {
@@ -45,6 +47,7 @@ namespace CommunicateTool.Tests
             }
         }
 
+        /// <summary>包头和数据存储后解析回原值，改动的字节使解析失败</summary>
         [Fact]
         public void WireFormatRoundTripsAndRejectsChangedBytes()
         {

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace CommunicateTool.Tests
 {
+    /// <summary>服务器和客户端通过本机回环套接字的测试</summary>
     public class SocketTests
     {
         const ushort COMMAND_TEXT = 100;
@@ -18,6 +19,7 @@ namespace CommunicateTool.Tests
         /// <summary>应答登录，把其他数据包原样发回</summary>
         class EchoWorker : ServerWorker
         {
+            /// <summary>服务器事件记录</summary>
             public BlockingCollection<string> events;
 
             protected override int OnCommPacket(CommPacket packet)
@@ -38,10 +40,14 @@ namespace CommunicateTool.Tests
 
         class TestClient : ClientWorker
         {
+            /// <summary>收到的数据包</summary>
             public readonly BlockingCollection<CommPacket> packets = new BlockingCollection<CommPacket>();
+            /// <summary>连接信号</summary>
             public readonly SemaphoreSlim connected = new SemaphoreSlim(0);
+            /// <summary>断开信号</summary>
             public readonly SemaphoreSlim disconnected = new SemaphoreSlim(0);
 
+            /// <summary>设置密钥和心跳，连接后按需发送登录</summary>
             public TestClient(byte[] key, bool login, long heartbeat_interval = TimeSpan.TicksPerSecond)
             {
                 SetHeadKey(key);
@@ -63,6 +69,7 @@ namespace CommunicateTool.Tests
                 return 0;
             }
 
+            /// <summary>等待下一个指定命令的数据包</summary>
             public CommPacket Next(ushort command)
             {
                 CommPacket packet;
@@ -114,6 +121,7 @@ namespace CommunicateTool.Tests
             return packet;
         }
 
+        /// <summary>交换数据包，登录、退出，服务器停止时结束会话</summary>
         [Fact]
         public void ServerAndClientsExchangeLoginLogoutAndStop()
         {
@@ -145,6 +153,7 @@ namespace CommunicateTool.Tests
             by_endpoint.Wait();
         }
 
+        /// <summary>超过一次读取的大数据包完整往返</summary>
         [Fact]
         public void LargePacketArrivesWhole()
         {
@@ -165,6 +174,7 @@ namespace CommunicateTool.Tests
             server.Stop();
         }
 
+        /// <summary>未登录的客户端在登录超时后断开，密钥不同的客户端被断开</summary>
         [Fact]
         public void UnauthenticatedClientsAreDropped()
         {
@@ -192,6 +202,7 @@ namespace CommunicateTool.Tests
             server.Stop();
         }
 
+        /// <summary>心跳保持连接，心跳时间为0时不发心跳</summary>
         [Fact]
         public void HeartbeatKeepsConnectionAndZeroIntervalCancelsIt()
         {
@@ -219,6 +230,7 @@ namespace CommunicateTool.Tests
             }
         }
 
+        /// <summary>断线时排队的数据包在重连后发出</summary>
         [Fact]
         public void PacketQueuedWhileDisconnectedIsSentAfterReconnect()
         {
