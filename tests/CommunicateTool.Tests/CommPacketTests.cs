@@ -47,7 +47,7 @@ namespace CommunicateTool.Tests
             }
         }
 
-        /// <summary>包头和数据存储后解析回原值，改动的字节使解析失败</summary>
+        /// <summary>包头和数据存储后解析回原值，改动的字节和超长的数据长度使解析失败</summary>
         [Fact]
         public void WireFormatRoundTripsAndRejectsChangedBytes()
         {
@@ -82,6 +82,11 @@ namespace CommunicateTool.Tests
                     Assert.Equal("twenty-one characters", received.GetString(0));
                 }
             }
+            CommPacket oversized = new CommPacket(0, 7, 3, 0);
+            oversized.size = CommPacket.MAX_DATA_SIZE + 1;
+            byte[] oversized_head = new byte[CommPacket.PACKET_HEAD_SIZE];
+            oversized.StoreHead(oversized_head, null);
+            Assert.Equal(1, new CommPacket().ParseHead(oversized_head, null));
         }
     }
 }

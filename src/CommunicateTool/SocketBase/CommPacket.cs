@@ -15,6 +15,10 @@ namespace CommunicateTool
         /// 通讯消息包头长度
         /// </summary>
         public const uint PACKET_HEAD_SIZE = 48;
+        /// <summary>
+        /// 接收数据包允许的最大数据长度，包头中更大的长度视为校验失败
+        /// </summary>
+        public const uint MAX_DATA_SIZE = 0x4000000;
 
         /// <summary>
         /// 生成会话序列号
@@ -441,7 +445,7 @@ namespace CommunicateTool
             size = BitConverter.ToUInt32(head, 20);
             crcdata = BitConverter.ToUInt32(head, 24);
             crchead = BitConverter.ToUInt32(head, 28);
-            if (crchead != Crc32.GetCRC32(head, 28))
+            if (crchead != Crc32.GetCRC32(head, 28) || size > MAX_DATA_SIZE)
                 return 1;
             data = size == 0 ? null : new byte[GetPacketDataSize(size)];
             return 0;
