@@ -201,8 +201,8 @@ namespace CommunicateTool
         /// <param name="socket">通讯套接字</param>
         public virtual void CommRun(Socket socket)
         {
-            byte[] recv_buffer = new byte[48];
-            byte[] send_buffer = new byte[48];
+            byte[] recv_buffer = new byte[CommPacket.PACKET_HEAD_SIZE];
+            byte[] send_buffer = new byte[CommPacket.PACKET_HEAD_SIZE];
             SocketAsyncEventArgs recv_args = new SocketAsyncEventArgs();
             recv_args.UserToken = recv_event;
             recv_args.Completed += SocketCompleted;
