@@ -209,15 +209,15 @@ namespace CommunicateTool
             SocketAsyncEventArgs send_args = new SocketAsyncEventArgs();
             send_args.UserToken = send_event;
             send_args.Completed += SocketCompleted;
-            DateTime send_time;
+            DateTime now;
             bool is_run = true;
             send_timeout = GetSendTimeout();
             recv_timeout = GetRecvTimeout();
             Socket s = socket;
             try
             {
-                send_args.SetBuffer(recv_buffer, 0, recv_buffer.Length);
-                recv_args.SetBuffer(send_buffer, 0, send_buffer.Length);
+                send_args.SetBuffer(send_buffer, 0, send_buffer.Length);
+                recv_args.SetBuffer(recv_buffer, 0, recv_buffer.Length);
                 if (!socket.ReceiveAsync(recv_args))
                     SocketCompleted(socket, recv_args);
                 lock (send_list)
@@ -232,20 +232,20 @@ namespace CommunicateTool
                     switch (n)
                     {
                     case WaitHandle.WaitTimeout:
-                        send_time = DateTime.UtcNow;
-                        if (recv_timeout < send_time)
+                        now = DateTime.UtcNow;
+                        if (recv_timeout < now)
                             is_run = OnRecvTimeout();
-                        if (is_run && send_timeout < send_time)
+                        if (is_run && send_timeout < now)
                             is_run = OnSendTimeout();
                         break;
                     case 0: // 退出异步处理
                         is_run = false;
                         break;
                     case 1: // 发送数据
-                        is_run = HandleSend(socket, send_args, recv_buffer);
+                        is_run = HandleSend(socket, send_args, send_buffer);
                         break;
                     case 2: // 接收数据
-                        switch (HandleRecv(socket, recv_args, send_buffer))
+                        switch (HandleRecv(socket, recv_args, recv_buffer))
                         {
                         case 0:
                             break;
@@ -260,7 +260,7 @@ namespace CommunicateTool
                                         is_run = false;
                                         break;
                                     case 1:
-                                        is_run = HandleSend(socket, send_args, recv_buffer);
+                                        is_run = HandleSend(socket, send_args, send_buffer);
                                         break;
                                     }
                                 }

@@ -42,9 +42,9 @@ namespace CommunicateTool
             key_data = key;
         }
 
-        public void SetHeartbeatInterval(long timeout)
+        public void SetHeartbeatInterval(long time)
         {
-            heartbeat_interval = timeout;
+            heartbeat_interval = time;
         }
 
         public void SetHeartbeatTimeout(long timeout)
@@ -95,13 +95,13 @@ namespace CommunicateTool
         /// </summary>
         protected Socket AcceptConnect(AsyncCallback accept_callback, IAsyncResult ira)
         {
-            Socket ss = ira.AsyncState as Socket;
-            if (ss == null || !ss.IsBound)
+            Socket listen_socket = ira.AsyncState as Socket;
+            if (listen_socket == null || !listen_socket.IsBound)
                 return null;
-            Socket s = null;
+            Socket client_socket = null;
             try
             {
-                s = ss.EndAccept(ira);
+                client_socket = listen_socket.EndAccept(ira);
             }
             catch (ObjectDisposedException)
             {
@@ -113,7 +113,7 @@ namespace CommunicateTool
             }
             try
             {
-                ss.BeginAccept(accept_callback, ss);
+                listen_socket.BeginAccept(accept_callback, listen_socket);
             }
             catch (ObjectDisposedException)
             {
@@ -123,7 +123,7 @@ namespace CommunicateTool
             {
                 LogInstance.Log.E(server_name + "重新接收客户端连接失败。" + ex.Message + "\r\n" + ex.StackTrace);
             }
-            return s;
+            return client_socket;
         }
 
         /// <summary>
@@ -131,8 +131,8 @@ namespace CommunicateTool
         /// </summary>
         public void OnConnect(IAsyncResult ira)
         {
-            Socket s = AcceptConnect(this.OnConnect, ira);
-            if (s == null)
+            Socket client_socket = AcceptConnect(this.OnConnect, ira);
+            if (client_socket == null)
                 return;
 
             ServerWorker worker = server_worker_creator();
@@ -145,7 +145,7 @@ namespace CommunicateTool
             worker.SetHeartbeatTimeout(heartbeat_timeout);
 
             worker.SetLoginTimeout(login_timeout);
-            worker.Start(s);
+            worker.Start(client_socket);
         }
 
         public void OnCommStart(CommWorker worker)
