@@ -198,7 +198,7 @@ namespace CommunicateTool
         /// <param name="index">字符串索引位置</param>
         public string GetString(int index)
         {
-            return Encoding.UTF8.GetString(data, index, (int)((long)size - index));
+            return Encoding.UTF8.GetString(data, index, (int)size - index);
         }
 
         /// <summary>

@@ -213,7 +213,6 @@ namespace CommunicateTool
             bool is_run = true;
             send_timeout = GetSendTimeout();
             recv_timeout = GetRecvTimeout();
-            Socket s = socket;
             try
             {
                 send_args.SetBuffer(send_buffer, 0, send_buffer.Length);
@@ -277,8 +276,8 @@ namespace CommunicateTool
             }
             finally
             {
-                if (s != null)
-                    s.Dispose();
+                if (socket != null)
+                    socket.Dispose();
             }
         }
 

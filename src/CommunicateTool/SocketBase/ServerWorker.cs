@@ -48,7 +48,7 @@ namespace CommunicateTool
 
         public void SetLoginTimeout(long timeout)
         {
-            login_timeout = timeout == 0 ? (DateTime?)null : DateTime.UtcNow.AddTicks(timeout * TimeSpan.TicksPerMillisecond);
+            login_timeout = timeout == 0 ? null : DateTime.UtcNow.AddTicks(timeout * TimeSpan.TicksPerMillisecond);
         }
 
         public void Start(Socket socket)
